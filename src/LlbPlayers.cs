@@ -120,7 +120,7 @@ namespace NeonHud
                     {
                         _teamArg[0] = team;
                         long dmg = Raw(_getDamage.Invoke(hit, _teamArg));
-                        hitDmg = (float)(dmg / FixOne);
+                        hitDmg = (float)(dmg / FixOne / hpMax);
                         // Compared in raw units before any conversion, so there is no rounding,
                         // and damage equal to the remaining HP counts as lethal.
                         lethal = dmg >= rawHp;
@@ -128,7 +128,7 @@ namespace NeonHud
                     d.Present = true;
                     d.SetIdentity(i, Convert.ToInt32(team),
                         CharacterName(_character.GetValue(pe)), CleanName(i, info));
-                    d.SetHp((float)(rawHp / FixOne), hpMax, inf, hitDmg, lethal, now);
+                    d.SetHp((float)(rawHp / FixOne / hpMax), hpMax, inf, hitDmg, lethal, now);
                     int rawEnergy = (int)_energy.GetValue(data);
                     // Example: energy 150 with a max of 200 gives 0.75.
                     d.Energy01 = maxEnergy > 0 ? (float)rawEnergy / maxEnergy : 0f;
