@@ -320,14 +320,15 @@ internal sealed class SongText
         if (s.Length == 0) return null;
 
         int slash = s.LastIndexOfAny(new[] { '/', '\\' });
+        bool oneToken = s.IndexOfAny(new[] { ' ', '\t', '\r', '\n' }) < 0;
         // A single token that looks like a path keeps only its last part, so "Music/bgm_theme"
         // becomes "bgm_theme".
-        if (slash >= 0 && slash < s.Length - 1 && s.IndexOf(' ') < 0) s = s.Substring(slash + 1);
+        if (slash >= 0 && slash < s.Length - 1 && oneToken) s = s.Substring(slash + 1);
 
         // A single token is treated as an asset name. Multi-word text keeps its words, collapses
         // runs of whitespace and turns line breaks into " // ", so "Song\nArtist" becomes "SONG //
         // ARTIST".
-        if (s.IndexOf(' ') < 0) return Pretty.Name(s);
+        if (oneToken) return Pretty.Name(s);
 
         sb.Length = 0;
         bool prevBreak = false;

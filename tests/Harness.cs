@@ -134,7 +134,7 @@ namespace NeonHud.Tests
         {
             Host.Reset();
             Paths.BepInExRootPath = null;
-            Directory.Delete(Path.GetDirectoryName(Root), true);
+            if (Directory.Exists(Root)) Directory.Delete(Path.GetDirectoryName(Root), true);
         }
     }
 }
