@@ -274,7 +274,7 @@ namespace NeonHud.Core
             c.Text(R(808f, 84f, 178f, 21f), s.ModeLabel, 12f * k, A(th.Primary, 0.75f), TextAlign.Left, false);
 
             // match timer
-            bool hurry = s.HasTimer && th.TimerCountsDown && s.TimerSeconds <= th.TimerWarnSeconds;
+            bool hurry = s.HasTimer && s.TimerCountsDown && s.TimerSeconds <= th.TimerWarnSeconds;
             // Toggles every third of a second while the countdown is within the warning time.
             bool flick = hurry && (int)(t * 3f) % 2 == 0;
             Col digits = !s.HasTimer ? A(th.Primary, 0.35f) : hurry ? A(th.Warn) : A(th.Text);
@@ -771,7 +771,7 @@ namespace NeonHud.Core
             c.Panel(R(528f, 30f, 112f, 16f), 5f * k, 0f, A(th.Accent, 0.95f), default(Col), 0f);
             c.Text(R(532f, 30f, 102f, 16f), "TIMER", 10f * k, Dark, TextAlign.Right, true);
             if (th.JapaneseAccents) c.Text(R(534f, 30f, 60f, 16f), "タイマー", 8f * k, Dark, TextAlign.Left, true);
-            bool hurry = s.HasTimer && th.TimerCountsDown && s.TimerSeconds <= th.TimerWarnSeconds;
+            bool hurry = s.HasTimer && s.TimerCountsDown && s.TimerSeconds <= th.TimerWarnSeconds;
             bool flick = hurry && (int)(t * 3f) % 2 == 0;
             Col digits = !s.HasTimer ? A(th.Primary, 0.35f) : hurry ? A(th.Warn) : A(th.Text);
             Col frame = hurry ? (flick ? A(th.Warn) : A(th.Warn, 0.4f)) : A(th.Primary, 0.9f);

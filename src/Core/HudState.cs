@@ -19,6 +19,7 @@ namespace NeonHud.Core
         public float SpeedChangedAt = -100f;
         private int _lastSpeed = -1;
         public bool HasTimer;
+        public bool TimerCountsDown;
         public float TimerSeconds;
         public string TimerText = "--:--";
         public string TimerMode = "NO LINK";
@@ -90,6 +91,7 @@ namespace NeonHud.Core
         public void SetTimer(float seconds, bool countdown, string mode)
         {
             HasTimer = true;
+            TimerCountsDown = countdown;
             TimerSeconds = seconds;
             // This compares references. A mode string with equal text but a different instance
             // still rebuilds ModeLabel.
