@@ -14,7 +14,7 @@ public struct FixedPointInt
 }
 
 /// <summary>Teams in the game's order.</summary>
-public enum Team { RED, BLUE, YELLOW, GREEN, NONE }
+public enum Team { RED, BLUE, YELLOW, GREEN }
 
 public enum Character { KID, ROBOT, CANDY, BOOM, CROC, PONG, BOSS, COP, ELECTRO, SKATE, GRAF, BAG }
 
