@@ -38,7 +38,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             string text;
-            if (_stored.TryGetValue(section + "\n" + key, out text)) entry.Load(text);
+            if (_stored.TryGetValue(Id(section, key), out text)) entry.Load(text);
             _entries.Add(entry);
             Save();
             return entry;
@@ -51,7 +51,7 @@ namespace BepInEx.Configuration
             foreach (var e in _entries)
             {
                 string text;
-                if (_stored.TryGetValue(e.Section + "\n" + e.Key, out text)) e.Load(text);
+                if (_stored.TryGetValue(Id(e.Section, e.Key), out text)) e.Load(text);
             }
         }
 
@@ -82,6 +82,8 @@ namespace BepInEx.Configuration
             if (SettingChanged != null) SettingChanged(this, EventArgs.Empty);
         }
 
+        private static string Id(string section, string key) { return section + "\n" + key; }
+
         private void Read()
         {
             _stored.Clear();
@@ -93,7 +95,7 @@ namespace BepInEx.Configuration
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
-                if (eq > 0) _stored[section + "\n" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                if (eq > 0) _stored[Id(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
     }

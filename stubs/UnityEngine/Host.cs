@@ -44,12 +44,12 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.timeSinceLevelLoad += dt;
             Time.frameCount++;
-            foreach (var b in Running()) if (Runs(b)) Call(b, "Update");
-            foreach (var b in Running()) if (Runs(b)) Call(b, "LateUpdate");
+            Broadcast("Update");
+            Broadcast("LateUpdate");
             Records.Clear();
             GUI.StartFrame();
             Event.current = new Event { type = EventType.Repaint };
-            foreach (var b in Running()) if (Runs(b)) Call(b, "OnGUI");
+            Broadcast("OnGUI");
             Event.current = null;
             Pressed.Clear();
         }
@@ -78,14 +78,11 @@ namespace UnityEngine
             SceneManagement.SceneManager.LoadScene("");
         }
 
-        private static List<MonoBehaviour> Running()
+        /// <summary>Sends a message to each enabled behaviour on an active object, checked as its turn comes.</summary>
+        private static void Broadcast(string message)
         {
-            return Object.Live.OfType<MonoBehaviour>().ToList();
-        }
-
-        private static bool Runs(MonoBehaviour b)
-        {
-            return b != null && b.enabled && b.gameObject.activeInHierarchy;
+            foreach (var b in Object.Live.OfType<MonoBehaviour>().ToList())
+                if (b != null && b.enabled && b.gameObject.activeInHierarchy) Call(b, message);
         }
 
         /// <summary>Calls an engine message (Awake, Update, OnGUI, ...) if the object's class has one.</summary>
