@@ -52,7 +52,7 @@ namespace NeonHud
         /// <summary>LLBlaze name fields are richtext wrappers; strip the tags, uppercase,
         /// and cache per slot on the raw string.</summary>
         private readonly string[] _rawNames = new string[4];
-        private readonly string[] _cleanNames = new string[4];
+        private readonly string[] _cleanNames = { "", "", "", "" };
         /// <summary>Reused argument arrays for the per-frame reflection calls.</summary>
         private readonly object[] _scoreArgs = new object[3];
         /// <summary>

@@ -186,6 +186,16 @@ namespace NeonHud.Tests
             Assert.Contains("x2", h.Texts);
             Assert.Equal(0.4f, h.State.Players[1].Hp, 3);
             Assert.True(Painted("#2FA8FF"));
+
+            // A lethal card's edge blinks: off the flash it is the warning colour at half alpha.
+            h.Ball.damage = Fix(40);
+            foreach (var layout in new[] { HudLayout.Compact, HudLayout.Full })
+            {
+                h.Settings.Layout.Value = layout;
+                do h.Frames(1); while ((int)(h.State.Time * 8f) % 2 == 0);
+                Assert.True(h.State.Players[1].Lethal);
+                Assert.Contains(Host.Drawn, d => d.Kind == "box" && d.Color.r == 1f && d.Color.g == 0f && System.Math.Abs(d.Color.a - 0.5f) < 1e-3f);
+            }
         }
 
         [Fact]

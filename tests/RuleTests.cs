@@ -238,6 +238,10 @@ namespace NeonHud.Tests
             Assert.Equal("-14.0 dB", s.LevelLabel);
             s.SetLevel(-79.6f);
             Assert.Equal("-INF dB", s.LevelLabel);
+            s.SetLevel(-79.49f);
+            Assert.Equal("-79.5 dB", s.LevelLabel);
+            s.SetLevel(-79.51f);
+            Assert.Equal("-INF dB", s.LevelLabel);
         }
 
         [Fact]

@@ -136,8 +136,9 @@ namespace NeonHud.Core
         {
             LevelDb = db;
             // Cached at 0.1 dB steps: -14.04 and -13.96 both give -140, so the label is not
-            // rebuilt.
-            int q = (int)Math.Round(db * 10f);
+            // rebuilt. Anything at or below -79.5 dB has a key of its own, so -79.51 never keeps
+            // the "-79.5 dB" label of -79.49.
+            int q = db <= -79.5f ? int.MinValue + 1 : (int)Math.Round(db * 10f);
             if (q == _lastLevel) return;
             _lastLevel = q;
             // Anything at or below -79.5 dB reads as -INF.

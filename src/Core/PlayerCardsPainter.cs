@@ -129,7 +129,7 @@ public sealed class PlayerCardsPainter
         var edge = p.Lethal ? (flash ? th.Warn : th.Warn.WithA(0.5f)) : tc;
 
         var card = new RectF(x, y, CardW * k, CardH * k);
-        c.Panel(card, 14f * k, 14f * k, A(th.Background), A(edge, 0.9f), Math.Max(1f, 1.5f * k));
+        c.Panel(card, 14f * k, 14f * k, A(th.Background), p.Lethal && !flash ? A(edge) : A(edge, 0.9f), Math.Max(1f, 1.5f * k));
         c.Fill(Box(x, y, 6f, 8f, 4f, CompactBandH, mirror), A(tc));
         if (th.Scanlines) c.Scanlines(card, Math.Max(2f, 3f * k), new Col(0, 0, 0, 0.2f * op));
 
@@ -171,7 +171,7 @@ public sealed class PlayerCardsPainter
         var al = mirror ? TextAlign.Right : TextAlign.Left;
         var ar = mirror ? TextAlign.Left : TextAlign.Right;
         var card = new RectF(x, y, CompactCardW * k, CompactCardH * k);
-        c.Panel(card, 9f * k, 9f * k, A(th.Background), A(edge, 0.9f), Math.Max(1f, 1.2f * k));
+        c.Panel(card, 9f * k, 9f * k, A(th.Background), p.Lethal && !flash ? A(edge) : A(edge, 0.9f), Math.Max(1f, 1.2f * k));
         c.Fill(Box(x, y, 4f, 6f, 3f, 46f, mirror), A(tc));
         if (th.Scanlines) c.Scanlines(card, Math.Max(2f, 3f * k), new Col(0, 0, 0, 0.2f * op));
 
