@@ -192,7 +192,7 @@ namespace NeonHud.Tests
             foreach (var layout in new[] { HudLayout.Compact, HudLayout.Full })
             {
                 h.Settings.Layout.Value = layout;
-                do h.Frames(1); while ((int)(h.State.Time * 8f) % 2 == 0);
+                do h.Frames(3); while ((int)(h.State.Time * 8f) % 2 == 0);
                 Assert.True(h.State.Players[1].Lethal);
                 Assert.Contains(Host.Drawn, d => d.Kind == "box" && d.Color.r == 1f && d.Color.g == 0f && System.Math.Abs(d.Color.a - 0.5f) < 1e-3f);
             }
