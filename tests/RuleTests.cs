@@ -24,7 +24,7 @@ namespace NeonHud.Tests
         public static Team Side(Team t) { return t; }
     }
 
-    /// <summary>The rules the jobs rest on, one group a test.</summary>
+    /// <summary>The rules the features rest on, one group a test.</summary>
     public class RuleTests
     {
         [Fact]

@@ -10,11 +10,11 @@ using static NeonHud.Tests.Harness;
 
 namespace NeonHud.Tests
 {
-    /// <summary>One test a job (J1-J20), through the plugin as BepInEx and the game join it.</summary>
-    public class JobTests
+    /// <summary>One test a feature, through the plugin as BepInEx and the game join it.</summary>
+    public class FeatureTests
     {
         [Fact]
-        public void J1_LoadLogsAndWritesEverySettingThenDemoDraws()
+        public void LoadLogsAndWritesEverySettingThenDemoDraws()
         {
             using var h = new Harness();
             var plugin = h.Load();
@@ -34,7 +34,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J2_OldConfigIsUpgradedAndTypedValuesStay()
+        public void OldConfigIsUpgradedAndTypedValuesStay()
         {
             using var h = new Harness("[General]\nVanillaHudElements = find:LLScreen.ScreenGameHud::imtextSpeed; find:LLScreen.ScreenGameHud::imtextTime; find:LLScreen.ScreenGameHud::lbTrack\n" +
                 "HideVanillaObjects = find:LLScreen.ScreenGameHud\n[Theme]\nTitle = MY LEAGUE\n[Data]\nSpeedSource = feed\nTimerSource = feed|elapsed\n" +
@@ -53,7 +53,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J3_ShowsOnlyInAMatchWhereTheAnchorAndOffsetsPlaceIt()
+        public void ShowsOnlyInAMatchWhereTheAnchorAndOffsetsPlaceIt()
         {
             using var h = new Harness("[General]\nAnchor = Top\nOffsetX = 10\nOffsetY = 20");
             h.Load();
@@ -68,7 +68,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J4_BallSpeedIsScaledWithTierAndPeak()
+        public void BallSpeedIsScaledWithTierAndPeak()
         {
             using var h = new Harness("[Data]\nSpeedMultiplier = 2");
             h.Load();
@@ -81,7 +81,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J5_MatchTimerCountsDownAndWarnsInRed()
+        public void MatchTimerCountsDownAndWarnsInRed()
         {
             using var h = new Harness();
             h.Load();
@@ -99,7 +99,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J6_NowPlayingIsTheGamesTrackLabelCleaned()
+        public void NowPlayingIsTheGamesTrackLabelCleaned()
         {
             using var h = new Harness("[General]\nLayout = Full");
             h.Load();
@@ -112,7 +112,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J7_SourceChainDropsUnknownEntriesAndFollowsMemberPaths()
+        public void SourceChainDropsUnknownEntriesAndFollowsMemberPaths()
         {
             using var h = new Harness("[Data]\nSpeedSource = warp:9|find:LLScreen.ScreenGameHud::playerInfos[1].shownPlayer.JCCIAMJEODH.playerData.energy|static:5");
             h.Load();
@@ -125,7 +125,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J8_FeedValuesHoldWhileFresh()
+        public void FeedValuesHoldWhileFresh()
         {
             using var h = new Harness("[General]\nOnlyInMatch = false\n[Data]\nSpeedSource = feed\nTimerSource = feed\nSongSource = feed\nReleaseSource = feed");
             h.Load();
@@ -150,7 +150,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J9_ReleaseMeterReadsTheBallsHitstun()
+        public void ReleaseMeterReadsTheBallsHitstun()
         {
             using var h = new Harness();
             h.Load();
@@ -171,7 +171,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J10_PlayerCardsShowTheGamesPlayers()
+        public void PlayerCardsShowTheGamesPlayers()
         {
             using var h = new Harness("[Theme]\nPreset = Neon");
             h.Load();
@@ -199,7 +199,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J11_SpectrumBandsAndLevelComeFromTheListener()
+        public void SpectrumBandsAndLevelComeFromTheListener()
         {
             using var h = new Harness("[General]\nLayout = Full");
             h.Load();
@@ -220,7 +220,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J12_GameHudIsHiddenWhileShowingAndF8TogglesIt()
+        public void GameHudIsHiddenWhileShowingAndF8TogglesIt()
         {
             using var h = new Harness("[General]\nHideVanillaHud = true");
             h.Load();
@@ -236,7 +236,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J13_DemoModeShowsSyntheticDataAndLeavesTheGameHud()
+        public void DemoModeShowsSyntheticDataAndLeavesTheGameHud()
         {
             using var h = new Harness("[General]\nLayout = Full\nHideVanillaHud = true");
             h.Load();
@@ -251,7 +251,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J14_ToggleKeyHidesAndShows()
+        public void ToggleKeyHidesAndShows()
         {
             using var h = new Harness("[General]\nOnlyInMatch = false");
             h.Load();
@@ -264,7 +264,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J15_DumpListsWhatCanBeLinked()
+        public void DumpListsWhatCanBeLinked()
         {
             using var h = new Harness();
             h.Load();
@@ -286,7 +286,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J16_ReloadKeyAndLiveChangesApplyAtOnce()
+        public void ReloadKeyAndLiveChangesApplyAtOnce()
         {
             using var h = new Harness("[General]\nLayout = Full\nOnlyInMatch = false\n[Effects]\nChromaticAberration = false");
             h.Load();
@@ -304,7 +304,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J17_CustomThemeColoursTitleOpacityAndEffects()
+        public void CustomThemeColoursTitleOpacityAndEffects()
         {
             using var h = new Harness("[General]\nLayout = Full\nOnlyInMatch = false\nOpacity = 0.5\n[Theme]\nPreset = Custom\nText = #FF0000\nTitle = HELLO\n" +
                 "[Effects]\nChromaticAberration = false\nGlitch = false\nJapaneseAccents = false\nDataLog = false");
@@ -318,7 +318,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J18_FontIsFoundOnceTheGameLoadsIt()
+        public void FontIsFoundOnceTheGameLoadsIt()
         {
             using var h = new Harness("[General]\nOnlyInMatch = false\nFontName = Orbitron");
             h.Load();
@@ -333,7 +333,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J19_TelemetryInTheFullLayout()
+        public void TelemetryInTheFullLayout()
         {
             using var h = new Harness("[General]\nLayout = Full");
             h.Load();
@@ -348,7 +348,7 @@ namespace NeonHud.Tests
         }
 
         [Fact]
-        public void J20_UnloadRestoresTheGameHudAndDestroysTextures()
+        public void UnloadRestoresTheGameHudAndDestroysTextures()
         {
             using var h = new Harness("[General]\nHideVanillaHud = true");
             h.Load();
