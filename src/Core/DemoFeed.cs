@@ -75,9 +75,9 @@ namespace NeonHud.Core
                 float bias = 0.85f - i * 0.035f;
                 float wob = 0.5f + 0.5f * (float)Math.Sin(now * (2.1f + i * 0.37f) + i * 1.7f);
                 float trans = (float)Math.Pow(0.5 + 0.5 * Math.Sin(now * 7.85), 6) * (i < 4 ? 0.35f : 0.1f);
-                float v = M.Clamp01(bias * (0.35f + 0.55f * wob) + trans);
+                float v = HudMath.Clamp01(bias * (0.35f + 0.55f * wob) + trans);
                 s.Spectrum[i] = v;
-                s.Peaks[i] = M.Clamp01(v + 0.06f + 0.04f * (float)Math.Sin(now + i));
+                s.Peaks[i] = HudMath.Clamp01(v + 0.06f + 0.04f * (float)Math.Sin(now + i));
             }
             s.SetLevel(-14f + 6f * (float)Math.Sin(now * 1.3));
         }

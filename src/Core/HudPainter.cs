@@ -83,7 +83,7 @@ namespace NeonHud.Core
         {
             c = canvas; s = state; th = theme; k = scale;
             // Opacity is clamped so every alpha derived from it stays within 0..1.
-            op = M.Clamp01(theme.Opacity);
+            op = HudMath.Clamp01(theme.Opacity);
             if (theme.Compact)
             {
                 // Band-only readout.
@@ -101,9 +101,9 @@ namespace NeonHud.Core
             float hitAge = t - s.SpeedChangedAt;
             // 1 at the hit, 0.5 after 0.175s, 0 from 0.35s on. The random glitch is re-rolled five
             // times a second and fires in about 1.5% of those slots.
-            float flash = M.Clamp01(1f - hitAge / 0.35f);
+            float flash = HudMath.Clamp01(1f - hitAge / 0.35f);
             // Glitch during the first 0.18s after a hit, plus rare random ones.
-            bool glitch = th.Glitch && (hitAge < 0.18f || M.Hash01((uint)(t * 5f) + 911u) < 0.015f);
+            bool glitch = th.Glitch && (hitAge < 0.18f || HudMath.Hash01((uint)(t * 5f) + 911u) < 0.015f);
 
             int tier = Tier();
             Col tierCol = TierColour(tier);
@@ -239,7 +239,7 @@ namespace NeonHud.Core
             c.Text(R(32f, 84f, 90f, 24f), s.LevelLabel, 12f * k, A(th.Text, 0.9f), TextAlign.Left, false);
 
             // Maps -60..0 dB onto 20 segments, rounded. For example, -15 dB lights 15.
-            int lit = (int)(M.Clamp01((s.LevelDb + 60f) / 60f) * 20 + 0.5f);
+            int lit = (int)(HudMath.Clamp01((s.LevelDb + 60f) / 60f) * 20 + 0.5f);
             for (int i = 0; i < 20; i++)
             {
                 Col seg = i < lit ? A(Heat(i / 19f), 0.95f) : A(th.Primary, 0.08f);
@@ -331,8 +331,8 @@ namespace NeonHud.Core
                 // mirror each other about the centre.
                 int bi = rightSide ? bars - 1 - i : i;
                 // Spectrum and Peaks must hold at least 16 entries.
-                float v = M.Clamp01(s.Spectrum[bi]);
-                float peak = M.Clamp01(s.Peaks[bi]);
+                float v = HudMath.Clamp01(s.Spectrum[bi]);
+                float peak = HudMath.Clamp01(s.Peaks[bi]);
                 float x = panel.X + pad + i * (barW + gap);
                 c.Fill(new RectF(x, top, barW, bottom), A(th.Primary, 0.05f));
                 // The -0.05 stops a value sitting a hair over a step boundary from lighting an
@@ -427,7 +427,7 @@ namespace NeonHud.Core
                 uint tick = (uint)(t * 30f);
                 for (int b = 0; b < 4; b++)
                 {
-                    float dx2 = (M.Hash01(tick * 7u + (uint)b) - 0.5f) * 18f * k;
+                    float dx2 = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 18f * k;
                     // Each band clip overlaps the next by half a pixel so no seam shows between
                     // passes.
                     c.PushClip(new RectF(frame.X, dy + b * bandH, frame.W, bandH + 0.5f));
@@ -449,7 +449,7 @@ namespace NeonHud.Core
             // Logarithmic fill: round(ln(1+speed)/ln(1+max) × 24). For example, a max of 1000 and
             // a speed of 31 give 0.50 × 24 → 12 segments. The SpeedBarMax > 0 test keeps the
             // divisor ln(1) = 0 out.
-            int lit = (int)(M.Clamp01(s.HasSpeed && th.SpeedBarMax > 0
+            int lit = (int)(HudMath.Clamp01(s.HasSpeed && th.SpeedBarMax > 0
                 ? (float)(Math.Log(1.0 + s.Speed) / Math.Log(1.0 + th.SpeedBarMax)) : 0f) * stripeSegs + 0.5f);
             float sx0 = 482f, sx1 = 758f, sgap = 2f;
             // (276 - 23×2) / 24 ≈ 9.58 design px per segment.
@@ -494,7 +494,7 @@ namespace NeonHud.Core
             bool window = active && p >= th.ReleaseWindow;
             // 1 when the release ends, falling to 0 over 0.30s. The RELEASE! state below (burst >
             // 0.35) lasts about 0.195s.
-            float burst = M.Clamp01(1f - (t - s.ReleaseEndedAt) / 0.30f);
+            float burst = HudMath.Clamp01(1f - (t - s.ReleaseEndedAt) / 0.30f);
             // 0..1 at 28 rad/s, roughly 4.5 flashes per second.
             float pulse = 0.5f + 0.5f * (float)Math.Sin(t * 28f);
             Col hot = s.ReleaseReduced ? th.Reduced : th.Secondary;
@@ -592,7 +592,7 @@ namespace NeonHud.Core
                 c.Text(wm.Shift(1.5f * k, 0f), th.Title, ws, A(th.Primary, 0.6f), TextAlign.Left, true);
             }
             // In about 4% of twelfth-second slots the title dims to 45%.
-            float glitch = th.Glitch && M.Hash01((uint)(t * 12f) + 77u) < 0.04f ? 0.45f : 1f;
+            float glitch = th.Glitch && HudMath.Hash01((uint)(t * 12f) + 77u) < 0.04f ? 0.45f : 1f;
             c.Text(wm, th.Title, ws, A(th.Text, glitch), TextAlign.Left, true);
             RectF bar = R(660f, 207f, 110f, 20f);
             // Maps the unit pattern onto 110 design px.
@@ -638,8 +638,8 @@ namespace NeonHud.Core
         {
             // Same clock as t, so hit timing matches the full layout.
             float hitAge = s.Time - s.SpeedChangedAt;
-            float flash = M.Clamp01(1f - hitAge / 0.35f);
-            bool glitch = th.Glitch && (hitAge < 0.18f || M.Hash01((uint)(s.Time * 5f) + 911u) < 0.015f);
+            float flash = HudMath.Clamp01(1f - hitAge / 0.35f);
+            bool glitch = th.Glitch && (hitAge < 0.18f || HudMath.Hash01((uint)(s.Time * 5f) + 911u) < 0.015f);
             int tier = Tier(); Col tierCol = TierColour(tier);
             if (th.ShowRelease) CompactRelease(t);
             CompactLeft(t);
@@ -656,7 +656,7 @@ namespace NeonHud.Core
             bool active = s.ReleaseActive;
             float p = s.ReleaseProgress;
             bool window = active && p >= th.ReleaseWindow;
-            float burst = M.Clamp01(1f - (t - s.ReleaseEndedAt) / 0.30f);
+            float burst = HudMath.Clamp01(1f - (t - s.ReleaseEndedAt) / 0.30f);
             float pulse = 0.5f + 0.5f * (float)Math.Sin(t * 28f);
             Col hot = s.ReleaseReduced ? th.Reduced : th.Secondary;
             ReleaseTrack(0f,   212f, 0f, 22f, 12, 3f, active, p, window, pulse, burst, hot, false);
@@ -696,7 +696,7 @@ namespace NeonHud.Core
             if (th.Scanlines) c.Scanlines(song, Math.Max(2f, 3f * k), new Col(0f, 0f, 0f, 0.2f * op));
             c.Text(R(0f, 79f, 26f, 16f), "SIG", 8f * k, A(th.Primary, 0.6f), TextAlign.Left, true);
             // 16 segments at 9.75 with 2px gaps fill exactly 212: 26 + 156 + 30.
-            int lit = (int)(M.Clamp01((s.LevelDb + 60f) / 60f) * 16f + 0.5f);
+            int lit = (int)(HudMath.Clamp01((s.LevelDb + 60f) / 60f) * 16f + 0.5f);
             float sx0 = 26f, sw = 9.75f;
             for (int i = 0; i < 16; i++)
                 c.Fill(R(sx0 + i * (sw + 2f), 83f, sw, 8f), i < lit ? A(Heat(i / 15f), 0.95f) : A(th.Primary, 0.08f));
@@ -739,7 +739,7 @@ namespace NeonHud.Core
                 uint tick = (uint)(t * 30f);
                 for (int b = 0; b < 4; b++)
                 {
-                    float dx2 = (M.Hash01(tick * 7u + (uint)b) - 0.5f) * 10f * k;
+                    float dx2 = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 10f * k;
                     c.PushClip(new RectF(frame.X, dy + b * bandH, frame.W, bandH + 0.5f));
                     DigitsPass(sp, dx + dx2, dy, dw, dh, st, gap, ca, value);
                     c.PopClip();
@@ -755,7 +755,7 @@ namespace NeonHud.Core
             // Logarithmic fill over 16 segments, same scale and gradient as the full layout's
             // speed stripe.
             const int stripeSegs = 16;
-            int lit = (int)(M.Clamp01(s.HasSpeed && th.SpeedBarMax > 0
+            int lit = (int)(HudMath.Clamp01(s.HasSpeed && th.SpeedBarMax > 0
                 ? (float)(Math.Log(1.0 + s.Speed) / Math.Log(1.0 + th.SpeedBarMax)) : 0f) * stripeSegs + 0.5f);
             // 16×9.625 + 15×2 = 184, so from X 228 the stripe ends at 412, 8px inside the frame on
             // each side.
@@ -808,8 +808,8 @@ namespace NeonHud.Core
             for (int i = 0; i < bars; i++)
             {
                 int bi = mirror ? bars - 1 - i : i;
-                float v = M.Clamp01(s.Spectrum[bi]);
-                float peak = M.Clamp01(s.Peaks[bi]);
+                float v = HudMath.Clamp01(s.Spectrum[bi]);
+                float peak = HudMath.Clamp01(s.Peaks[bi]);
                 float x = r.X + pad + i * (barW + gap);
                 int lit = (int)Math.Ceiling(v * barSteps - 0.05f);
                 for (int st = 0; st < lit && st < barSteps; st++)

@@ -52,7 +52,7 @@ namespace NeonHud.Core
         {
             // The value is clamped to 0..9999999 before the int cast, so negatives read 0 and the
             // cast cannot overflow.
-            int r = (int)Math.Round(M.Clamp(v, 0f, 9999999f));
+            int r = (int)Math.Round(HudMath.Clamp(v, 0f, 9999999f));
             HasSpeed = true;
             // An unchanged rounded value skips rebuilding the strings.
             if (r == _lastSpeed) return;
@@ -152,7 +152,7 @@ namespace NeonHud.Core
             if (ReleaseActive && !active) ReleaseEndedAt = now;
             ReleaseActive = active;
             ReleaseReduced = active && reduced;
-            ReleaseProgress = active ? M.Clamp01(progress) : 0f;
+            ReleaseProgress = active ? HudMath.Clamp01(progress) : 0f;
             ReleaseFramesLeft = active ? framesLeft : -1;
             // Cache key. Inactive is int.MinValue + 1, unlike the reset sentinel, so the first
             // inactive call after a clear still writes "--". Frame counts map to 0..999. Percent

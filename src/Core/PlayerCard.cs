@@ -59,7 +59,7 @@ public sealed class PlayerCard
     /// which fades out over 0.7 s.</summary>
     public void SetHp(float hp, int hpMax, bool hpOff, float threat, bool lethal, float now)
     {
-        hp = M.Clamp01(hp);
+        hp = HudMath.Clamp01(hp);
         // A negative _lastHp means no earlier sample, so the first sample after construction or
         // Reset never arms the trail. 0.002 is the 0.2% threshold.
         if (_lastHp >= 0f && hp < _lastHp - 0.002f)

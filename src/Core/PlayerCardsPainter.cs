@@ -36,7 +36,7 @@ public sealed class PlayerCardsPainter
         c = canvas;
         th = theme;
         k = scale;
-        op = M.Clamp01(theme.Opacity);
+        op = HudMath.Clamp01(theme.Opacity);
         var compact = theme.Compact;
         _cw = compact ? CompactCardW : CardW;
         var margin = compact ? CompactMargin : Margin;
@@ -203,7 +203,7 @@ public sealed class PlayerCardsPainter
     private void DrawEnergy(PlayerCard p, RectF eb, bool mirror, float t)
     {
         c.Fill(eb, A(th.Primary, 0.08f));
-        var w = eb.W * M.Clamp01(p.Energy01);
+        var w = eb.W * HudMath.Clamp01(p.Energy01);
         // The pulse swings between 0.2 and 1.0. It scales both the white tint and the bar alpha.
         var pulse = p.EnergyFull ? 0.6f + 0.4f * (float)Math.Sin(t * 10f) : 1f;
         var col = p.EnergyFull ? Col.Lerp(th.Hit, Col.White, 0.3f * pulse) : th.Primary;
@@ -233,7 +233,7 @@ public sealed class PlayerCardsPainter
         var since = t - p.GhostAt;
         var ghost = since < 0.7f ? Math.Max(dmg, p.GhostFrom) : dmg;
         // Trail alpha falls linearly from 1 to 0 over the same 0.7 s window.
-        var trail = M.Clamp01(1f - since / 0.7f);
+        var trail = HudMath.Clamp01(1f - since / 0.7f);
         var flash = p.Lethal && (int)(t * 8f) % 2 == 0;
 
         // Above half HP it uses Primary. Below that it runs from Warn at 0 to Accent at 0.5.

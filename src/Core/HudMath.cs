@@ -1,6 +1,6 @@
 namespace NeonHud.Core;
 
-internal static class M
+internal static class HudMath
 {
     /// <summary>
     /// NaN fails both comparisons and passes through unchanged.
