@@ -373,7 +373,7 @@ namespace NeonHud.Core
                 c.Stripes(R(640, 8, 130, 24), 14f * k, new Col(0, 0, 0, 0.45f * op));
             c.Text(R(486f, 8f, 150f, 24f), tier == 4 ? "!! CRITICAL" : "VELOCITY", 14f * k, Dark, TextAlign.Left, true);
             if (th.JapaneseAccents)
-                c.Text(R(590f, 8f, TopBand, 24f), tier == 4 ? "警告" : "速度", 12f * k, Dark, TextAlign.Left, true);
+                c.Text(R(590f, 8f, 50f, 24f), tier == 4 ? "警告" : "速度", 12f * k, Dark, TextAlign.Left, true);
             c.Text(R(650f, 8f, 110f, 24f), "BALL.SPD", 12f * k, Dark, TextAlign.Right, true);
 
             // COLL.TEST scrolling data log, clipped to the readout area
@@ -717,8 +717,7 @@ namespace NeonHud.Core
             c.Text(R(330f, 30f, 82f, 16f), "BALL.SPD", 8f * k, Dark, TextAlign.Right, true);
 
             string sp = s.SpeedText;
-            // Digit height reuses TopBand's 50.
-            float dh = TopBand * k, dw = 28f * k, st = 6.5f * k, gap = 7f * k;
+            float dh = 50f * k, dw = 28f * k, st = 6.5f * k, gap = 7f * k;
             float tw = SevenSeg.Measure(sp, dw, st, gap);
             // The readout is capped at 184 design px and shrunk proportionally past that.
             float pw = 184f * k;
@@ -730,7 +729,7 @@ namespace NeonHud.Core
             }
             float dx = frame.X + (frame.W - tw) * 0.5f;
             // Centred in the 50px band between the header and the label row.
-            float dy = oy + 49f * k + (TopBand * k - dh) * 0.5f;
+            float dy = oy + 49f * k + (50f * k - dh) * 0.5f;
             Col value = s.HasSpeed ? A(Col.Lerp(tierCol, Col.White, 0.35f + flash * 0.4f)) : A(th.Primary, 0.35f);
             float ca = th.Chromatic && s.HasSpeed ? (1f + 3f * flash + (glitch ? 3f : 0f)) * k : 0f;
             if (glitch)

@@ -130,7 +130,7 @@ public sealed class PlayerCardsPainter
 
         var card = new RectF(x, y, CardW * k, CardH * k);
         c.Panel(card, 14f * k, 14f * k, A(th.Background), p.Lethal && !flash ? A(edge) : A(edge, 0.9f), Math.Max(1f, 1.5f * k));
-        c.Fill(Box(x, y, 6f, 8f, 4f, CompactBandH, mirror), A(tc));
+        c.Fill(Box(x, y, 6f, 8f, 4f, 80f, mirror), A(tc));
         if (th.Scanlines) c.Scanlines(card, Math.Max(2f, 3f * k), new Col(0, 0, 0, 0.2f * op));
 
         var tag = Box(x, y, 14f, 6f, 44f, 22f, mirror);
@@ -142,13 +142,13 @@ public sealed class PlayerCardsPainter
         c.Text(Box(x, y, 64f, 6f, 170f, 22f, mirror), p.Character, 15f * k, A(th.Text), al, true);
         // The second line is skipped when the name is empty or just repeats the tag.
         if (p.Name.Length > 0 && p.Name != p.Tag)
-            c.Text(Box(x, y, 64f, 26f, 200f, 14f, mirror), p.Name, CompactTop * k, A(th.Primary, 0.6f), al, false);
+            c.Text(Box(x, y, 64f, 26f, 200f, 14f, mirror), p.Name, 10f * k, A(th.Primary, 0.6f), al, false);
         if (p.ScoreText.Length > 0)
             c.Text(Box(x, y, 250f, 6f, 116f, 22f, mirror), p.ScoreText, 14f * k, A(th.Accent), ar, true);
 
         DrawHp(p, x, y, mirror, t, new HpGeom
         {
-            X = 18f, Y = 44f, W = CompactCardW, H = 28f, Gap = 2.5f, Segs = 24,
+            X = 18f, Y = 44f, W = 260f, H = 28f, Gap = 2.5f, Segs = 24,
             NumX = 290f, NumY = 42f, NumW = 56f, NumH = 30f, DigitH = 26f, DigitW = 15f, Stroke = 3.6f, Spacing = 4f,
         });
         // When HpOff is set, the max label is hidden along with the number.
@@ -156,8 +156,8 @@ public sealed class PlayerCardsPainter
         if (p.Lethal)
             c.Text(Box(x, y, 250f, 26f, 116f, 16f, mirror), "!! LETHAL", 11f * k, flash ? A(th.Warn) : A(th.Warn, 0.4f), ar, true);
 
-        DrawEnergy(p, Box(x, y, 18f, CompactBandH, CompactCardW, 7f, mirror), mirror, t);
-        c.Text(Box(x, y, 284f, 74f, 82f, 18f, mirror), p.EnergyFull ? "SP READY" : "SP", CompactTop * k,
+        DrawEnergy(p, Box(x, y, 18f, 80f, 260f, 7f, mirror), mirror, t);
+        c.Text(Box(x, y, 284f, 74f, 82f, 18f, mirror), p.EnergyFull ? "SP READY" : "SP", 10f * k,
             p.EnergyFull ? A(th.Hit) : A(th.Primary, 0.55f), ar, true);
     }
 
@@ -177,17 +177,17 @@ public sealed class PlayerCardsPainter
 
         var tag = Box(x, y, 11f, 5f, 28f, 15f, mirror);
         c.Panel(tag, 4f * k, 0f, A(tc, 0.95f), default, 0f);
-        c.Text(tag, p.Tag, CompactTop * k, Dark, TextAlign.Center, true);
-        c.Text(Box(x, y, 45f, 5f, 140f, 15f, mirror), p.Character, CompactTop * k, A(th.Text), al, true);
+        c.Text(tag, p.Tag, 10f * k, Dark, TextAlign.Center, true);
+        c.Text(Box(x, y, 45f, 5f, 140f, 15f, mirror), p.Character, 10f * k, A(th.Text), al, true);
 
         // In compact mode LETHAL takes the score's box, so the score is hidden while lethal.
         if (p.Lethal)
         {
-            c.Text(Box(x, y, 168f, 5f, 84f, 15f, mirror), "LETHAL", CompactTop * k, flash ? A(th.Warn) : A(th.Warn, 0.4f), ar, true);
+            c.Text(Box(x, y, 168f, 5f, 84f, 15f, mirror), "LETHAL", 10f * k, flash ? A(th.Warn) : A(th.Warn, 0.4f), ar, true);
         }
         else if (p.ScoreText.Length > 0)
         {
-            c.Text(Box(x, y, 168f, 5f, 84f, 15f, mirror), p.ScoreText, CompactTop * k, A(th.Accent), ar, true);
+            c.Text(Box(x, y, 168f, 5f, 84f, 15f, mirror), p.ScoreText, 10f * k, A(th.Accent), ar, true);
         }
 
         DrawHp(p, x, y, mirror, t, new HpGeom
