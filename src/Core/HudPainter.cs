@@ -403,12 +403,12 @@ namespace NeonHud.Core
             // For example, a measured 300 scales every dimension by 0.9.
             float dw = 54f * k, dh = 96f * k, st = 12f * k, gap = 12f * k;
             float tw = SevenSeg.Measure(sp, dw, st, gap);
-            float p270 = 270f * k;
-            if (tw > p270)
+            float pw = 270f * k;
+            if (tw > pw)
             {
-                float q = p270 / tw;
+                float q = pw / tw;
                 dw *= q; dh *= q; st *= q; gap *= q;
-                tw = p270;
+                tw = pw;
             }
             float dx = frame.X + (frame.W - tw) * 0.5f;
             // Centred vertically in a 96px band below the header.
@@ -521,15 +521,15 @@ namespace NeonHud.Core
             if (th.JapaneseAccents)
                 c.Text(R(600f, -46f, 60f, 40f), "リリース", 10f * k, burst > 0.35f ? Dark : A(th.Primary, 0.5f), TextAlign.Left, true);
 
-            float d16h = 24f * k, d16w = 14f * k, d16s = 3.4f * k, d16g = 4f * k;
+            float dh = 24f * k, dw = 14f * k, st = 3.4f * k, gap = 4f * k;
             string rr = s.ReleaseReadout;
-            float rw = SevenSeg.Measure(rr, d16w, d16s, d16g);
+            float rw = SevenSeg.Measure(rr, dw, st, gap);
             // Digits are right-aligned to design X 738, so the unit text at 742 follows them.
             float rx = ox + 738f * k - rw;
             // Centres the 24px digits in the 40px box that starts at -46.
             float ry = oy + (-38f) * k;
             Col rc = burst > 0.35f ? Dark : window ? A(Col.Lerp(th.Hit, Col.White, pulse * 0.5f)) : active ? A(th.Text) : A(th.Primary, 0.35f);
-            SevenSeg.Draw(c, rr, rx, ry, d16w, d16h, d16s, d16g, rc, burst > 0.35f ? default(Col) : A(th.Primary, 0.06f));
+            SevenSeg.Draw(c, rr, rx, ry, dw, dh, st, gap, rc, burst > 0.35f ? default(Col) : A(th.Primary, 0.06f));
             // ReleaseUnit must not be null.
             if (s.ReleaseUnit.Length > 0)
                 c.Text(R(742f, -46f, 22f, 40f), s.ReleaseUnit, 13f * k, rc, TextAlign.Left, true);
