@@ -14,11 +14,11 @@ namespace NeonHud
         private readonly int[] _edges;
         private readonly float[] _fft = new float[FftSize];
         private readonly float[] _wave = new float[256];
-        private readonly float[] _hold = new float[16];
+        private readonly float[] _hold = new float[HudState.Bands];
 
         public SpectrumAnalyzer()
         {
-            int n = 16;
+            int n = HudState.Bands;
             _edges = new int[n + 1];
             for (int i = 0; i <= n; i++)
             {
@@ -36,14 +36,14 @@ namespace NeonHud
 
             // Log bands: each needs more bins the higher it goes. We take the band's PEAK bin, which,
             // unlike an average, isn't drowned out by the bass around it.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < HudState.Bands; i++)
             {
                 float peak = 0;
                 for (int b = _edges[i]; b < _edges[i + 1] && b < FftSize; b++)
                     if (_fft[b] > peak) peak = _fft[b];
                 // At zero gain, -72 dB maps to 0 and -12 dB maps to 1. The 1.2 dB per band tilt
                 // adds 18 dB by band 15. The 1e-9 keeps Log10 off zero.
-                float tgt = M01((20f * (float)Math.Log10(peak + 1e-9f) + i * 1.2f + gainDb + 72f) / 60f);
+                float tgt = Clamp01((20f * (float)Math.Log10(peak + 1e-9f) + i * 1.2f + gainDb + 72f) / 60f);
                 float cur = s.Spectrum[i];
                 // Bars rise by 60% of the gap each frame and fall by at most 1.8 per second.
                 cur = tgt > cur ? cur + (tgt - cur) * 0.6f
@@ -65,10 +65,10 @@ namespace NeonHud
 
         public static void Clear(HudState s)
         {
-            for (int i = 0; i < 16; i++) { s.Spectrum[i] = 0; s.Peaks[i] = 0; }
+            for (int i = 0; i < HudState.Bands; i++) { s.Spectrum[i] = 0; s.Peaks[i] = 0; }
             s.SetLevel(-80);
         }
 
-        private static float M01(float v) { return v < 0 ? 0f : (v > 1 ? 1f : v); }
+        private static float Clamp01(float v) { return v < 0 ? 0f : (v > 1 ? 1f : v); }
     }
 }

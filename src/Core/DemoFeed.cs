@@ -70,7 +70,7 @@ namespace NeonHud.Core
 
         public static void Spectrum(HudState s, float now)
         {
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < HudState.Bands; i++)
             {
                 float bias = 0.85f - i * 0.035f;
                 float wob = 0.5f + 0.5f * (float)Math.Sin(now * (2.1f + i * 0.37f) + i * 1.7f);

@@ -313,7 +313,7 @@ namespace NeonHud.Core
                 return;
             }
 
-            const int bars = 16;
+            const int bars = HudState.Bands;
             float pad = 10f * k, top = panel.Y + 18f * k;
             float inner = panel.W - pad * 2f;
             // This is a height measured from top, not a Y coordinate. An 86px panel gives 60px of
@@ -795,7 +795,7 @@ namespace NeonHud.Core
         {
             c.Panel(r, 5f * k, 5f * k, A(th.Background, th.Background.A * 0.7f),
                 A(th.Primary, 0.35f), Math.Max(1f, 1f * k));
-            const int bars = 16;
+            const int bars = HudState.Bands;
             float pad = 5f * k, gap = 2.5f * k;
             float inner = r.W - pad * 2f;
             float bottom = r.H - pad * 2f;
