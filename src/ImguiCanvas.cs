@@ -254,17 +254,17 @@ namespace NeonHud
             {
                 for (int px = 0; px < size; px++)
                 {
-                    float x = px + 0.5f, yTop = py + 0.5f;
-                    float x2 = x, yTop2 = yTop, yBot = size - x, yBot2 = size - yTop;
+                    float left = px + 0.5f, top = py + 0.5f;
+                    float right = size - left, bottom = size - top;
                     // Distance from the pixel centre to the diagonal cut, scaled by 1/sqrt(2). A
                     // zero chamfer uses a huge value so it never wins the Min.
-                    float cornerTL = tl > 0 ? (x + yTop - tl) * 0.70710677f : 1e6f;
-                    float cornerBR = br > 0 ? (yBot + yBot2 - br) * 0.70710677f : 1e6f;
+                    float cornerTL = tl > 0 ? (left + top - tl) * 0.70710677f : 1e6f;
+                    float cornerBR = br > 0 ? (right + bottom - br) * 0.70710677f : 1e6f;
                     float signed = Math.Min(cornerTL, cornerBR);
                     // A 1 px linear ramp across the boundary antialiases it. A signed distance of
                     // 0 gives alpha 0.5.
                     float fillA = signed >= 0.5f ? 1f : (signed <= -0.5f ? 0f : signed + 0.5f);
-                    float dist = Math.Min(Math.Min(x2, yBot), Math.Min(yTop2, yBot2));
+                    float dist = Math.Min(Math.Min(left, right), Math.Min(top, bottom));
                     dist = Math.Min(dist, signed);
                     // The edge is opaque within ew px of the outline and fades over one more
                     // pixel. Multiplying by fillA keeps the band inside the shape.
