@@ -112,7 +112,7 @@ namespace NeonHud
                     if (pe == null) continue;
                     object data = _playerData.GetValue(pe);
                     if (data == null) continue;
-                    PlayerCard d = cards[i];
+                    PlayerCard card = cards[i];
                     object team = _team.GetValue(data);
                     long rawHp = Raw(_hp.GetValue(data));
                     float hitDmg = 0f; bool lethal = false;
@@ -125,20 +125,20 @@ namespace NeonHud
                         // and damage equal to the remaining HP counts as lethal.
                         lethal = dmg >= rawHp;
                     }
-                    d.Present = true;
-                    d.SetIdentity(i, Convert.ToInt32(team),
+                    card.Present = true;
+                    card.SetIdentity(i, Convert.ToInt32(team),
                         CharacterName(_character.GetValue(pe)), CleanName(i, info));
-                    d.SetHp((float)(rawHp / FixOne / hpMax), hpMax, inf, hitDmg, lethal, now);
+                    card.SetHp((float)(rawHp / FixOne / hpMax), hpMax, inf, hitDmg, lethal, now);
                     int rawEnergy = (int)_energy.GetValue(data);
                     // Example: energy 150 with a max of 200 gives 0.75.
-                    d.Energy01 = maxEnergy > 0 ? (float)rawEnergy / maxEnergy : 0f;
-                    d.EnergyFull = maxEnergy > 0 && rawEnergy >= maxEnergy;
+                    card.Energy01 = maxEnergy > 0 ? (float)rawEnergy / maxEnergy : 0f;
+                    card.EnergyFull = maxEnergy > 0 && rawEnergy >= maxEnergy;
                     // Score: the player-data fields, overridden by the game mode's own
                     // score lookup when it is available.
                     int stocks = (int)_stocks.GetValue(data);
                     // -1 stands for points being unavailable when the player data has no points
                     // field.
-                    int score = _points != null ? (int)_points.GetValue(data) : -1;
+                    int points = _points != null ? (int)_points.GetValue(data) : -1;
                     if (mode != null && _score != null)
                     {
                         // Out values come back through this array. They are reset to boxed ints
@@ -146,9 +146,9 @@ namespace NeonHud
                         _scoreArgs[0] = pe; _scoreArgs[1] = 0; _scoreArgs[2] = 0;
                         _score.Invoke(mode, _scoreArgs);
                         stocks = (int)_scoreArgs[1];
-                        score = (int)_scoreArgs[2];
+                        points = (int)_scoreArgs[2];
                     }
-                    d.SetScore(pointsMode, stocks, score);
+                    card.SetScore(pointsMode, stocks, points);
                 }
                 return true;
             }
@@ -211,12 +211,12 @@ namespace NeonHud
         private string CleanName(int i, object info)
         {
             string raw = null;
-            object ten = _lbName != null ? _lbName.GetValue(info) : null;
-            if (ten != null)
+            object label = _lbName != null ? _lbName.GetValue(info) : null;
+            if (label != null)
             {
                 PropertyInfo tp; FieldInfo tf;
-                if (TextAccess.Find(ten.GetType(), out tp, out tf))
-                    raw = (tp != null ? tp.GetValue(ten, null) : tf.GetValue(ten)) as string;
+                if (TextAccess.Find(label.GetType(), out tp, out tf))
+                    raw = (tp != null ? tp.GetValue(label, null) : tf.GetValue(label)) as string;
             }
             // Compares by string value, so the name is rebuilt only when it changes. The slot
             // index must be below 4, the size of these caches.
