@@ -213,10 +213,10 @@ namespace NeonHud
                     if (!Matches(m.Name.ToLowerInvariant())) continue;
                     ParameterInfo[] pars = m.GetParameters();
                     bool okPars = true;
-                    List<string> ps2 = new List<string>();
-                    foreach (ParameterInfo pp in pars) { var pt = pp.ParameterType; if (!pt.IsPrimitive && !pt.IsEnum && pt != typeof(string)) { okPars = false; break; } ps2.Add(pt.Name); }
+                    List<string> parameterNames = new List<string>();
+                    foreach (ParameterInfo pp in pars) { var pt = pp.ParameterType; if (!pt.IsPrimitive && !pt.IsEnum && pt != typeof(string)) { okPars = false; break; } parameterNames.Add(pt.Name); }
                     if (!okPars) continue;
-                    L(staticPrefix + m.Name + "(" + string.Join(",", ps2.ToArray()) + ")    : " + m.ReturnType.Name + " (method)");
+                    L(staticPrefix + m.Name + "(" + string.Join(",", parameterNames.ToArray()) + ")    : " + m.ReturnType.Name + " (method)");
                 }
             }
         }

@@ -231,7 +231,7 @@ internal sealed class AudioSongSource : Source
                 AudioSource a = all[i] as AudioSource;
                 if (a == null || !a.isPlaying || a.clip == null) continue;
                 float len = a.clip.length;
-                if (len < 30f) continue; // не музыка
+                if (len < 30f) continue; // too short for music
                 // Looping clips count double, so a 60 s loop (120) beats a 100 s one-shot clip.
                 float est = len * (a.loop ? 2f : 1f);
                 if (est > bestLen) { best = a; bestLen = est; }

@@ -32,11 +32,11 @@ namespace NeonHud
             int colon = spec.IndexOf(':');
             // Only the type before the first colon is lower-cased. Everything after that colon is
             // the argument, so paths with more colons stay whole.
-            string ty = (colon < 0 ? spec : spec.Substring(0, colon)).Trim().ToLowerInvariant();
+            string type = (colon < 0 ? spec : spec.Substring(0, colon)).Trim().ToLowerInvariant();
             string arg = colon < 0 ? "" : spec.Substring(colon + 1).Trim();
             try
             {
-                switch (ty)
+                switch (type)
                 {
                     case "feed": return new FeedSource(kind);
                     case "elapsed": return new ElapsedSource();

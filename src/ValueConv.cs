@@ -69,9 +69,9 @@ internal static class ValueConv
             else if (c == '.' && !dot) { dot = true; sb.Append(c); }
             else if (c != ',') break;
         }
-        float v2;
-        if (!float.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v2)) return false;
-        f = neg ? -v2 : v2;
+        float parsed;
+        if (!float.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)) return false;
+        f = neg ? -parsed : parsed;
         return true;
     }
 }
