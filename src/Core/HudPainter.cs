@@ -427,11 +427,11 @@ namespace NeonHud.Core
                 uint tick = (uint)(t * 30f);
                 for (int b = 0; b < 4; b++)
                 {
-                    float dx2 = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 18f * k;
+                    float tear = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 18f * k;
                     // Each band clip overlaps the next by half a pixel so no seam shows between
                     // passes.
                     c.PushClip(new RectF(frame.X, dy + b * bandH, frame.W, bandH + 0.5f));
-                    DigitsPass(sp, dx + dx2, dy, dw, dh, st, gap, ca, value);
+                    DigitsPass(sp, dx + tear, dy, dw, dh, st, gap, ca, value);
                     c.PopClip();
                 }
             }
@@ -547,7 +547,7 @@ namespace NeonHud.Core
         {
             // Segment width leaves n-1 gaps. For example, 456 wide with 18 segments and a gap of 4
             // gives (456 - 68) / 18 ≈ 21.6, and the compact 212 with 12 and 3 gives about 14.9.
-            float w2 = (w - gap * (n - 1)) / n;
+            float segW = (w - gap * (n - 1)) / n;
             // The small epsilon keeps a progress exactly on a segment boundary from lighting the
             // next one: p = 0.5 over 18 segments lights ceil(8.999) = 9.
             int lit = active ? (int)Math.Ceiling(p * n - 0.001f) : 0;
@@ -564,19 +564,19 @@ namespace NeonHud.Core
                 float seg = h * (0.32f + 0.68f * g);
                 // Mirrored, index 0 sits at the right edge and counts leftward, so on both flanks
                 // index 0 is outermost and the last index touches the readout.
-                float sx = mirror ? x + w - (i + 1) * w2 - i * gap : x + i * (w2 + gap);
+                float sx = mirror ? x + w - (i + 1) * segW - i * gap : x + i * (segW + gap);
                 Col col; float a;
                 if (i < lit) { col = window ? Col.Lerp(th.Hit, Col.White, pulse * 0.45f) : Col.Lerp(th.Primary, hot, g); a = 0.95f; }
                 else if (burst > 0f) { col = th.Accent; a = 0.15f + 0.75f * burst; }
                 else { col = i >= winSeg ? th.Hit : th.Primary; a = i >= winSeg ? 0.12f : 0.07f; }
-                c.Fill(R(sx, top + h - seg, w2, seg), A(col, a));
+                c.Fill(R(sx, top + h - seg, segW, seg), A(col, a));
             }
             // Baseline rail under the segments, then the window gate marker.
             c.Fill(R(x, top + h + 2f, w, 1.5f), A(th.Primary, 0.35f));
             // Gate marker sits in the middle of the gap just before segment winSeg, on whichever
             // side that gap falls after mirroring.
-            float edge = mirror ? x + w - winSeg * (w2 + gap) + gap * 0.5f
-                                : x + winSeg * (w2 + gap) - gap * 0.5f;
+            float edge = mirror ? x + w - winSeg * (segW + gap) + gap * 0.5f
+                                : x + winSeg * (segW + gap) - gap * 0.5f;
             c.Fill(R(edge - 0.75f, top - 2f, 1.5f, h + 6f), A(th.Hit, active ? 0.8f : 0.35f));
         }
 
@@ -738,9 +738,9 @@ namespace NeonHud.Core
                 uint tick = (uint)(t * 30f);
                 for (int b = 0; b < 4; b++)
                 {
-                    float dx2 = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 10f * k;
+                    float tear = (HudMath.Hash01(tick * 7u + (uint)b) - 0.5f) * 10f * k;
                     c.PushClip(new RectF(frame.X, dy + b * bandH, frame.W, bandH + 0.5f));
-                    DigitsPass(sp, dx + dx2, dy, dw, dh, st, gap, ca, value);
+                    DigitsPass(sp, dx + tear, dy, dw, dh, st, gap, ca, value);
                     c.PopClip();
                 }
             }
