@@ -43,7 +43,7 @@ namespace NeonHud
                     if (_fft[b] > peak) peak = _fft[b];
                 // At zero gain, -72 dB maps to 0 and -12 dB maps to 1. The 1.2 dB per band tilt
                 // adds 18 dB by band 15. The 1e-9 keeps Log10 off zero.
-                float tgt = Clamp01((20f * (float)Math.Log10(peak + 1e-9f) + i * 1.2f + gainDb + 72f) / 60f);
+                float tgt = HudMath.Clamp01((20f * (float)Math.Log10(peak + 1e-9f) + i * 1.2f + gainDb + 72f) / 60f);
                 float cur = s.Spectrum[i];
                 // Bars rise by 60% of the gap each frame and fall by at most 1.8 per second.
                 cur = tgt > cur ? cur + (tgt - cur) * 0.6f
@@ -68,7 +68,5 @@ namespace NeonHud
             for (int i = 0; i < HudState.Bands; i++) { s.Spectrum[i] = 0; s.Peaks[i] = 0; }
             s.SetLevel(-80);
         }
-
-        private static float Clamp01(float v) { return v < 0 ? 0f : (v > 1 ? 1f : v); }
     }
 }
